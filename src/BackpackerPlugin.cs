@@ -195,7 +195,7 @@ internal static class HitExpressionCollisionUtility
         if (collider != null)
         {
             Character candidate = null;
-            if (CharacterRagdoll.TryGetCharacterFromCollider(collider, ref candidate) && candidate != null)
+            if (CharacterRagdoll.TryGetCharacterFromCollider(collider, out candidate) && candidate != null)
             {
                 character = candidate;
                 return true;

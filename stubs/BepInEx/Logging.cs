@@ -1,0 +1,31 @@
+// Stand-in for BepInEx's logging, written for this project; it is not BepInEx's code.
+using System;
+
+namespace BepInEx.Logging
+{
+    /// <summary>
+    /// Prints each line to the console as "[Level  :Source] text".
+    /// </summary>
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public string SourceName { get; }
+
+        public void LogInfo(object data) => Write("Info", data);
+
+        public void LogWarning(object data) => Write("Warning", data);
+
+        public void LogError(object data) => Write("Error", data);
+
+        public void LogDebug(object data) => Write("Debug", data);
+
+        private void Write(string level, object data)
+        {
+            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+        }
+    }
+}
