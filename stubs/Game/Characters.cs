@@ -128,12 +128,20 @@ public class CustomizationRefs
 }
 
 /// <summary>
-/// The mouth renderer, which the game switches to talk sprites while the scout speaks.
+/// The mouth renderer. Each frame the game turns its talk sprites on while the scout speaks and
+/// off otherwise, which is the native mouth.
 /// </summary>
 public class AnimatedMouth : MonoBehaviour
 {
+    private static readonly int UseTalkSprites = Shader.PropertyToID("_UseTalkSprites");
+
     public Renderer mouthRenderer;
     public bool isSpeaking;
+
+    private void Update()
+    {
+        mouthRenderer.material.SetFloat(UseTalkSprites, isSpeaking ? 1f : 0f);
+    }
 }
 
 /// <summary>

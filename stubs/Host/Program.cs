@@ -25,6 +25,7 @@ internal static class Program
     private static readonly int MainTex = Shader.PropertyToID("_MainTex");
     private static readonly int Opacity = Shader.PropertyToID("_Opacity");
     private static int nextViewId = 1001;
+    private static bool pluginLoaded;
 
     private static int Main(string[] args)
     {
@@ -32,9 +33,6 @@ internal static class Program
         bool echo = args.Length > 0 || Console.IsInputRedirected;
 
         GameScene.Load();
-        Chainloader.LoadAssembly(Path.Combine(AppContext.BaseDirectory, "ScoutMouthAnimation.dll"));
-        Console.WriteLine("[Host] Plug-in loaded; methods patched: " + CountPatchedMethods() + ".");
-
         string line;
         while ((line = input.ReadLine()) != null)
         {
@@ -47,7 +45,12 @@ internal static class Program
                 continue;
             try
             {
-                if (!Run(Tokenize(line)))
+                List<string> words = Tokenize(line);
+                // Mods loaded before any other command start before the plug-in, as BepInEx may
+                // load them first.
+                if (words[0] != "load")
+                    LoadPlugin();
+                if (!Run(words))
                     return 0;
             }
             catch (Exception exception)
@@ -132,8 +135,18 @@ internal static class Program
         PhotonNetwork.CurrentRoom.PlayerCount = words.Count > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 1;
     }
 
+    private static void LoadPlugin()
+    {
+        if (pluginLoaded)
+            return;
+        pluginLoaded = true;
+        Chainloader.LoadAssembly(Path.Combine(AppContext.BaseDirectory, "ScoutMouthAnimation.dll"));
+        Console.WriteLine("[Host] Plug-in loaded; methods patched: " + CountPatchedMethods() + ".");
+    }
+
     private static void Quit()
     {
+        LoadPlugin();
         if (Chainloader.ManagerObject != null)
             UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject);
         Console.WriteLine("[Host] Plug-in destroyed; methods still patched: " + CountPatchedMethods() + ".");
@@ -273,8 +286,22 @@ internal static class Program
             WriteMember(member, target, child);
     }
 
+    /// <summary>
+    /// On a renderer, a shader property name (starting with '_') reads the value it draws with:
+    /// the first slot's property block, else the renderer's block, else its material.
+    /// </summary>
     private static object GetMember(object target, Type type, string name)
     {
+        if (target is Renderer renderer && name.StartsWith("_", StringComparison.Ordinal))
+        {
+            int id = Shader.PropertyToID(name);
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            renderer.GetPropertyBlock(block, 0);
+            object value = block.GetTexture(id);
+            renderer.GetPropertyBlock(block);
+            value ??= block.GetTexture(id) ?? renderer.sharedMaterial?.GetTexture(id);
+            return value ?? (object)(block.isEmpty ? renderer.sharedMaterial?.GetFloat(id) : block.GetFloat(id));
+        }
         return ReadMember(FindMember(type, name), target);
     }
 
