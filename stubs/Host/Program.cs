@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using BepInEx.Bootstrap;
@@ -408,12 +409,13 @@ internal static class Program
     }
 
     /// <summary>
-    /// The first live object with that name; a path "A/B" looks for B under A.
+    /// The first live object with that name, a root object before a child; a path "A/B" looks for
+    /// B under A.
     /// </summary>
     private static GameObject TryFindObject(string name)
     {
         string[] path = name.Split(new[] { '/' }, 2);
-        foreach (GameObject candidate in Engine.AllGameObjects)
+        foreach (GameObject candidate in Engine.AllGameObjects.OrderBy(gameObject => gameObject.transform.parent != null))
         {
             if (candidate == null || candidate.name != path[0])
                 continue;
