@@ -1,6 +1,10 @@
 using System.IO;
 using Xunit;
 
+/// <summary>
+/// The plug-in's start as the host loads it: its settings file, its bundle, every patch class
+/// registered, and the teardown that removes them again.
+/// </summary>
 public class StartupTests
 {
     [Fact]
