@@ -44,9 +44,11 @@ public static class ScoutPrefab
         GameObject root = new GameObject(name);
         root.SetActive(false);
 
-        Transform face = Chain(root.transform, new Vector3(0f, 0.1f, 0.1f), "Scout", "Armature", "Hip", "Mid", "AimJoint", "Torso", "Head", "Face");
+        Transform face = Chain(root.transform, "Scout", "Armature", "Hip", "Mid", "AimJoint", "Torso", "Head", "Face");
+        // The hip stands 1 m up and the head 0.5 m above it, with the face just in front.
+        root.transform.Find("Scout/Armature/Hip").localPosition = new Vector3(0f, 1f, 0f);
         face.parent.localPosition = new Vector3(0f, 0.5f, 0f);
-        face.parent.parent.parent.parent.parent.localPosition = new Vector3(0f, 1f, 0f);
+        face.localPosition = new Vector3(0f, 0.1f, 0.1f);
         Material eyes = new Material(EyeShader);
         Renderer leftEye = Part(face, "Eye_L", eyes);
         Renderer rightEye = Part(face, "Eye_R", eyes);
@@ -74,7 +76,7 @@ public static class ScoutPrefab
         return character;
     }
 
-    private static Transform Chain(Transform parent, Vector3 lastOffset, params string[] names)
+    private static Transform Chain(Transform parent, params string[] names)
     {
         Transform current = parent;
         foreach (string boneName in names)
@@ -83,7 +85,6 @@ public static class ScoutPrefab
             bone.SetParent(current, false);
             current = bone;
         }
-        current.localPosition = lastOffset;
         return current;
     }
 
