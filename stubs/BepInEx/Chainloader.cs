@@ -1,6 +1,5 @@
 // Stand-in for BepInEx's chainloader, written for this project; it is not BepInEx's code.
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Logging;
 using UnityEngine;
@@ -17,8 +16,6 @@ namespace BepInEx.Bootstrap
 
         public static GameObject ManagerObject { get; private set; }
 
-        public static List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
-
         public static Assembly LoadAssembly(string path)
         {
             Assembly assembly = Assembly.LoadFrom(path);
@@ -30,7 +27,7 @@ namespace BepInEx.Bootstrap
                 if (ManagerObject == null)
                     ManagerObject = new GameObject("BepInEx_Manager");
                 Log.LogInfo("Loading [" + metadata.Name + " " + metadata.Version + "]");
-                Plugins.Add((BaseUnityPlugin)ManagerObject.AddComponent(type));
+                ManagerObject.AddComponent(type);
             }
             return assembly;
         }

@@ -30,10 +30,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
-
-        public BaseUnityPlugin Instance { get; internal set; }
-
         /// <summary>
         /// The path of the plug-in's DLL.
         /// </summary>
@@ -50,7 +46,7 @@ namespace BepInEx
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (metadata == null)
                 throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
         }

@@ -1,7 +1,6 @@
 // Stand-in for the game's item classes, written for this project from what the plug-in reads and
 // patches; it is not the game's code. Patched methods are kept out of inlining so that Harmony's
 // patches always run.
-using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -192,12 +191,9 @@ public class BugleSFX : MonoBehaviour
 
 public static class GlobalEvents
 {
-    public static Action<Item> OnBugleTooted;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void TriggerBugleTooted(Item item)
     {
-        OnBugleTooted?.Invoke(item);
     }
 }
 

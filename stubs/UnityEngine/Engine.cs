@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -18,8 +19,6 @@ namespace UnityEngine
         private static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> MessageCache = new Dictionary<(Type, string), MethodInfo>();
         internal static readonly List<Object> PendingDestroys = new List<Object>();
-
-        public static bool InFrame { get; private set; }
 
         internal static void Register(GameObject gameObject)
         {
@@ -61,58 +60,44 @@ namespace UnityEngine
         /// </summary>
         public static void RunFrame(float deltaTime)
         {
-            InFrame = true;
-            try
+            Time.Advance(deltaTime);
+
+            List<MonoBehaviour> behaviours = ActiveBehaviours();
+            foreach (MonoBehaviour behaviour in behaviours)
             {
-                Time.Advance(deltaTime);
-
-                List<MonoBehaviour> behaviours = ActiveBehaviours();
-                foreach (MonoBehaviour behaviour in behaviours)
-                {
-                    if (behaviour.started || !behaviour.isActiveAndEnabled)
-                        continue;
-                    behaviour.started = true;
-                    SendMessage(behaviour, "Start");
-                }
-
-                Physics.Step(deltaTime);
-
-                foreach (MonoBehaviour behaviour in behaviours)
-                {
-                    if (behaviour.started && behaviour.isActiveAndEnabled)
-                        SendMessage(behaviour, "Update");
-                }
-
-                ResumeCoroutines();
-
-                foreach (MonoBehaviour behaviour in ActiveBehaviours())
-                {
-                    if (behaviour.started && behaviour.isActiveAndEnabled)
-                        SendMessage(behaviour, "LateUpdate");
-                }
-
-                Object.DestroyPending();
-                Camera.RenderAll();
+                if (behaviour.started || !behaviour.isActiveAndEnabled)
+                    continue;
+                behaviour.started = true;
+                SendMessage(behaviour, "Start");
             }
-            finally
+
+            Physics.Step(deltaTime);
+
+            foreach (MonoBehaviour behaviour in behaviours)
             {
-                InFrame = false;
+                if (behaviour.started && behaviour.isActiveAndEnabled)
+                    SendMessage(behaviour, "Update");
             }
+
+            ResumeCoroutines();
+
+            foreach (MonoBehaviour behaviour in ActiveBehaviours())
+            {
+                if (behaviour.started && behaviour.isActiveAndEnabled)
+                    SendMessage(behaviour, "LateUpdate");
+            }
+
+            Object.DestroyPending();
+            Camera.RenderAll();
         }
 
+        /// <summary>
+        /// The scripts of active objects by execution order; OrderBy keeps creation order among
+        /// scripts of the same order.
+        /// </summary>
         private static List<MonoBehaviour> ActiveBehaviours()
         {
-            List<MonoBehaviour> result = new List<MonoBehaviour>();
-            foreach (Object found in FindComponents(typeof(MonoBehaviour), false))
-                result.Add((MonoBehaviour)found);
-            // A stable sort keeps creation order among scripts with the same execution order.
-            List<MonoBehaviour> ordered = new List<MonoBehaviour>(result);
-            ordered.Sort((a, b) =>
-            {
-                int byOrder = ExecutionOrder(a.GetType()).CompareTo(ExecutionOrder(b.GetType()));
-                return byOrder != 0 ? byOrder : result.IndexOf(a).CompareTo(result.IndexOf(b));
-            });
-            return ordered;
+            return FindComponents(typeof(MonoBehaviour), false).Cast<MonoBehaviour>().OrderBy(behaviour => ExecutionOrder(behaviour.GetType())).ToList();
         }
 
         private static int ExecutionOrder(Type type)

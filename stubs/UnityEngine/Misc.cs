@@ -26,11 +26,8 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        public bool isPlaying { get; private set; }
-
         public void Stop()
         {
-            isPlaying = false;
         }
     }
 

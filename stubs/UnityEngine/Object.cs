@@ -108,11 +108,6 @@ namespace UnityEngine
             }
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Instantiate(original, null, false);
-        }
-
         /// <summary>
         /// Deep-copies a GameObject hierarchy (or the hierarchy of a component's GameObject).
         /// References that point inside the copied hierarchy are remapped to the copies.

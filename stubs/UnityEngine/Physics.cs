@@ -41,8 +41,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-
-        public bool isKinematic { get; set; }
     }
 
     /// <summary>
@@ -68,10 +66,6 @@ namespace UnityEngine
         public Collider collider { get; set; }
 
         public Transform transform => collider != null ? collider.transform : null;
-
-        public Vector3 point { get; set; }
-
-        public float distance { get; set; }
     }
 
     public static class Physics
@@ -108,7 +102,7 @@ namespace UnityEngine
                 if (SegmentEntry(start, direction, collider.bounds, out float entry) && entry < best)
                 {
                     best = entry;
-                    hitInfo = new RaycastHit { collider = collider, point = start + direction * entry, distance = direction.magnitude * entry };
+                    hitInfo = new RaycastHit { collider = collider };
                 }
             }
             return hitInfo.collider != null;
@@ -167,8 +161,7 @@ namespace UnityEngine
             foreach (Object found in Engine.FindComponents(typeof(Rigidbody), false))
             {
                 Rigidbody body = (Rigidbody)found;
-                if (!body.isKinematic)
-                    body.transform.position += body.velocity * deltaTime;
+                body.transform.position += body.velocity * deltaTime;
             }
 
             List<Collider> colliders = LiveColliders();

@@ -63,12 +63,12 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Textures and floats by property id. SetInt stores a float, so GetFloat reads it back.
+    /// Textures and floats by property id, kept like a property block. SetInt stores a float, so
+    /// GetFloat reads it back.
     /// </summary>
     public class Material : Object
     {
-        private readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
-        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        private readonly MaterialPropertyBlock values = new MaterialPropertyBlock();
 
         public Material(Shader shader)
         {
@@ -80,8 +80,7 @@ namespace UnityEngine
         {
             shader = source.shader;
             name = source.name;
-            textures = new Dictionary<int, Texture>(source.textures);
-            floats = new Dictionary<int, float>(source.floats);
+            values.CopyFrom(source.values);
         }
 
         public Shader shader { get; set; }
@@ -91,35 +90,15 @@ namespace UnityEngine
             return shader != null && shader.HasProperty(nameID);
         }
 
-        public bool HasProperty(string propertyName)
-        {
-            return HasProperty(Shader.PropertyToID(propertyName));
-        }
+        public Texture GetTexture(int nameID) => values.GetTexture(nameID);
 
-        public Texture GetTexture(int nameID)
-        {
-            return textures.TryGetValue(nameID, out Texture texture) ? texture : null;
-        }
+        public void SetTexture(int nameID, Texture value) => values.SetTexture(nameID, value);
 
-        public void SetTexture(int nameID, Texture value)
-        {
-            textures[nameID] = value;
-        }
+        public float GetFloat(int nameID) => values.GetFloat(nameID);
 
-        public float GetFloat(int nameID)
-        {
-            return floats.TryGetValue(nameID, out float value) ? value : 0f;
-        }
+        public void SetFloat(int nameID, float value) => values.SetFloat(nameID, value);
 
-        public void SetFloat(int nameID, float value)
-        {
-            floats[nameID] = value;
-        }
-
-        public void SetInt(int nameID, int value)
-        {
-            floats[nameID] = value;
-        }
+        public void SetInt(int nameID, int value) => values.SetFloat(nameID, value);
     }
 
     /// <summary>
