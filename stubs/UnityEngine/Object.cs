@@ -170,22 +170,16 @@ namespace UnityEngine
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             List<Component> copiedComponents = new List<Component>();
             GameObject root = CopyObject(source, map, copiedComponents);
-            if (!source.destroyed && !ReferenceEquals(source.transform.parent, null) && parent == null)
-            {
-                // A copy made without a parent is placed at the source's world position.
-                root.transform.localPosition = source.transform.position;
-            }
             root.name = source.name + "(Clone)";
 
             foreach (Component component in copiedComponents)
                 RemapFields(component, map);
 
             if (parent != null)
-            {
                 root.transform.SetParentWithoutEvents(parent);
-                if (worldSpace)
-                    root.transform.position = source.transform.position;
-            }
+            // A copy without a parent, or one placed in world space, keeps the source's world position.
+            if (parent == null || worldSpace)
+                root.transform.position = source.transform.position;
             Engine.Register(root);
             root.ActivateHierarchy();
             return root;
