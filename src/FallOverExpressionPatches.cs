@@ -230,10 +230,12 @@ internal static class SporeHazardScanner
         nextKnownRootRefreshTime = Time.unscaledTime + 1.5f;
 
         // All three collections are cleared together so roots, signatures and renderers always
-        // describe the same set of instance IDs.
+        // describe the same set of instance IDs. The signature cache goes too, so a root that was
+        // reparented or gained components since is read afresh.
         KnownMushroomRoots.Clear();
         KnownMushroomSignatures.Clear();
         KnownMushroomRenderers.Clear();
+        HazardSignatureCache.Clear();
         // The lookup runs once per session. A null result is also remembered, so the name-scan
         // fallback stays in use from then on.
         if (!eventOnItemCollisionTypeResolved)

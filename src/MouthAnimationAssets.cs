@@ -300,6 +300,7 @@ internal static class MouthAnimationAssets
                 if (!textures.TryGetValue(key, out EatingEndFrames[i]))
                 {
                     logger.LogError("Missing chewing texture: " + key);
+                    EatingEndFrames = Array.Empty<Texture2D>();
                     return false;
                 }
             }
@@ -896,6 +897,10 @@ internal static class MouthAnimationAssets
             ClimbSlideFrames = Array.Empty<Texture2D>();
             VineRopeMouthTexture = null;
             HelpHandMouthTextures = Array.Empty<Texture2D>();
+            BugleMouthTexture = null;
+            CampfireOnEyes = Array.Empty<Texture2D>();
+            CampfireOnMouth = Array.Empty<Texture2D>();
+            CampfireGreatMouth = Array.Empty<Texture2D>();
             ClimbingLungeFrames = Array.Empty<Texture2D>();
             FallingFrame = null;
             FallingEyes0Texture = null;

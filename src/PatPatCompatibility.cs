@@ -364,8 +364,8 @@ internal sealed class PatPatCompatibilityBridge : MonoBehaviour
     {
         if (patPatModel == null) return false;
 
-        // Prefers the root cached by the last build.
-        Transform model = patPatVisualRoot ?? GetVisualRoot(patPatModel);
+        // Prefers the root cached by the last build, unless PatPat has destroyed it since.
+        Transform model = patPatVisualRoot != null ? patPatVisualRoot : GetVisualRoot(patPatModel);
         if (model == null) return false;
 
         IDictionary originalToDuplication = ReadMember(patPatModel, "OriginalToDuplication") as IDictionary;

@@ -2860,6 +2860,9 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
 
     private bool StartBiteLocal(Character character)
     {
+        // A remote state arrives without StartBite's check; an empty sequence would never yield.
+        if (!MouthAnimationAssets.IsReady)
+            return false;
         EndBoostExpression();
         StopCurrentRoutine();
         if (!CacheMouthReferences(character))
@@ -2930,6 +2933,10 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
 
     private bool StartDrinkingLocal(Character character)
     {
+        // A remote state arrives without StartDrinking's check; an empty sequence would never
+        // yield.
+        if (!MouthAnimationAssets.IsDrinkReady)
+            return false;
         EndBoostExpression();
         StopCurrentRoutine();
         if (!CacheMouthReferences(character))

@@ -433,7 +433,8 @@ internal static class MouthAnimationManager
         // An 11-unit radius, compared against squared distance so no square root is needed.
         const float bystanderRadiusSqr = 11f * 11f; // localized proximity test, not a global spectator reaction
         List<Character> characters = Character.AllCharacters;
-        if (characters == null)
+        // Without the great mouths there is nothing to pick from, and the modulo below needs them.
+        if (characters == null || MouthAnimationAssets.CampfireGreatMouth.Length == 0)
             return;
 
         foreach (Character other in characters)

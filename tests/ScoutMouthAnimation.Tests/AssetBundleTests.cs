@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using BepInEx.Logging;
 using Xunit;
 
@@ -43,5 +44,19 @@ public class AssetBundleTests
         string notABundle = Path.GetTempFileName();
         File.WriteAllText(notABundle, "\u0089PNG binary data");
         Assert.False(MouthAnimationAssets.Load(notABundle, new ManualLogSource("AssetBundleTests")));
+    }
+
+    [Fact]
+    public void AnotherPlayersDrinkIsRefusedWhenTheDrinkSetIsDisabledHere()
+    {
+        Assert.True(LoadWithout("DrinkMouthEnd_5"));
+        Character friend = ScoutPrefab.Spawn("Friend", false, 2002);
+        ScoutMouthAnimationDriver driver = friend.gameObject.AddComponent<ScoutMouthAnimationDriver>();
+
+        // Photon delivers the owner's state to the remote copy; an empty hold sequence must not
+        // be started, since its loop would never yield.
+        Task delivered = Task.Run(() => driver.RPC_ReceiveMouthAnimationState(4));
+
+        Assert.True(delivered.Wait(TimeSpan.FromSeconds(5)));
     }
 }
