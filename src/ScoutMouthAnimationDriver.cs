@@ -75,7 +75,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
     private bool nativeEyeSnapshotsCaptured;
     private float nextNativeEyeSnapshotCaptureAt;
     private ScoutmasterFaceRelay cachedScoutmasterFaceRelay;
-    private bool scoutmasterEyesActive;
+    private bool faceEyesActive;
     private Texture2D requestedScoutmasterEyesTexture;
     private Texture2D appliedFaceEyesTexture;
     private float nextFaceEyeReapplyTime;
@@ -117,7 +117,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
     private float previousPoisonStatus;
     private bool hasPreviousHazardStatuses;
     private bool shouldPlaySighAfterSporeCloud;
-    private float nextScoutmasterEyesRetryTime;
+    private float nextFaceEyesRetryTime;
     private ScoutmasterFacePhase scoutmasterFacePhase;
     private float scoutmasterPhaseEndTime;
     private float scoutmasterNextLoopFrameTime;
@@ -399,11 +399,11 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         PhotonView viewComponent = scoutmaster.GetComponent<PhotonView>();
         // Falls back to the instance id when the Scoutmaster has no network id. A change of id
         // resets the face and the relay.
-        int instanceId = viewComponent != null && viewComponent.ViewID > 0 ? viewComponent.ViewID : scoutmaster.GetInstanceID();
-        if (trackedScoutmasterViewId != instanceId)
+        int scoutmasterId = viewComponent != null && viewComponent.ViewID > 0 ? viewComponent.ViewID : scoutmaster.GetInstanceID();
+        if (trackedScoutmasterViewId != scoutmasterId)
         {
             ResetScoutmasterExpression();
-            trackedScoutmasterViewId = instanceId;
+            trackedScoutmasterViewId = scoutmasterId;
             cachedScoutmasterFaceRelay = ScoutmasterFaceRelay.Ensure(scoutmaster);
             scoutmasterBystanderLatched = false;
         }
@@ -411,7 +411,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
             cachedScoutmasterFaceRelay = ScoutmasterFaceRelay.Ensure(scoutmaster);
 
         bool isCurrentTarget = scoutmaster.currentTarget == ownerCharacter;
-        UpdateScoutmasterTargetWarning(isCurrentTarget, instanceId);
+        UpdateScoutmasterTargetWarning(isCurrentTarget, scoutmasterId);
         float distance = Vector3.Distance(scoutmasterCharacter.Center, ownerCharacter.Center);
         bool clearSightline = CanPlayerSeeScoutmaster(scoutmasterCharacter, isCurrentTarget ? ScoutmasterTargetLookAngle : ScoutmasterBystanderLookAngle);
         // The relay's chase state wins when it has one. Otherwise running is judged from sprint
@@ -420,7 +420,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
             ? cachedScoutmasterFaceRelay.IsChasing
             : IsScoutmasterRunningAtTarget(scoutmasterCharacter, ownerCharacter);
         // A failed eye application is retried after the 0.35 s delay set in ApplyFaceEyesTexture.
-        if (requestedScoutmasterEyesTexture != null && !scoutmasterEyesActive && Time.unscaledTime >= nextScoutmasterEyesRetryTime)
+        if (requestedScoutmasterEyesTexture != null && !faceEyesActive && Time.unscaledTime >= nextFaceEyesRetryTime)
         {
             ApplyEffectiveFaceEyes();
         }
@@ -478,7 +478,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         {
             // Starts at most once per sightline; the latch clears only when the Scoutmaster leaves
             // view.
-            StartScoutmasterBystanderReaction(instanceId);
+            StartScoutmasterBystanderReaction(scoutmasterId);
         }
     }
 
@@ -806,7 +806,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         // the captured native blocks are written back.
         if (eyesTexture == null)
         {
-            if (scoutmasterEyesActive)
+            if (faceEyesActive)
             {
                 RestoreFaceEyeSnapshots();
                 RestoreNativeEyeSnapshots();
@@ -820,25 +820,25 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
     {
         if (eyesTexture == null || ownerCharacter == null)
             return false;
-        if (!forceRefresh && scoutmasterEyesActive && appliedFaceEyesTexture == eyesTexture)
+        if (!forceRefresh && faceEyesActive && appliedFaceEyesTexture == eyesTexture)
             return true;
 
         // Originals are snapshotted only when face eyes go from inactive to active. Later texture
         // swaps reuse that snapshot, so restoring returns to the blocks from before the first
         // override.
-        if (!scoutmasterEyesActive)
+        if (!faceEyesActive)
         {
             List<Renderer> renderers = FindEyeRenderers(ownerCharacter);
             if (renderers.Count != 2)
             {
                 // Retries after 0.35 s instead of scanning renderers every frame.
-                nextScoutmasterEyesRetryTime = Time.unscaledTime + 0.35f;
+                nextFaceEyesRetryTime = Time.unscaledTime + 0.35f;
                 ScoutMouthAnimationPlugin.Log?.LogWarning("[FaceExpression] Expected two eye renderers; found " + renderers.Count + ". Will retry.");
                 return false;
             }
 
-            scoutmasterEyeSnapshots.Clear();
-            int maximumSlotCount = 0;
+            faceEyeSnapshots.Clear();
+            int slotCount = 0;
             foreach (Renderer renderer in renderers)
             {
                 Material[] materials = renderer.sharedMaterials;
@@ -850,35 +850,35 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
 
                     MaterialPropertyBlock original = new MaterialPropertyBlock();
                     renderer.GetPropertyBlock(original, materialIndex);
-                    scoutmasterEyeSnapshots.Add(new EyePropertyBlockSnapshot
+                    faceEyeSnapshots.Add(new EyePropertyBlockSnapshot
                     {
                         Renderer = renderer,
                         MaterialIndex = materialIndex,
                         OriginalBlock = original
                     });
-                    maximumSlotCount++;
+                    slotCount++;
                 }
             }
-            if (maximumSlotCount != 2)
+            if (slotCount != 2)
             {
                 RestoreFaceEyeSnapshots();
-                nextScoutmasterEyesRetryTime = Time.unscaledTime + 0.35f;
-                ScoutMouthAnimationPlugin.Log?.LogWarning("[FaceExpression] Expected two eye material slots; found " + maximumSlotCount + ". Will retry.");
+                nextFaceEyesRetryTime = Time.unscaledTime + 0.35f;
+                ScoutMouthAnimationPlugin.Log?.LogWarning("[FaceExpression] Expected two eye material slots; found " + slotCount + ". Will retry.");
                 return false;
             }
-            scoutmasterEyesActive = true;
+            faceEyesActive = true;
         }
 
         int appliedCount = 0;
-        foreach (EyePropertyBlockSnapshot snapshot in scoutmasterEyeSnapshots)
+        foreach (EyePropertyBlockSnapshot snapshot in faceEyeSnapshots)
         {
             if (snapshot.Renderer == null)
                 continue;
             // Starting from the renderer's current block keeps its other per-renderer properties;
             // only _MainTex is replaced.
-            snapshot.Renderer.GetPropertyBlock(scoutmasterEyeExpressionBlock, snapshot.MaterialIndex);
-            scoutmasterEyeExpressionBlock.SetTexture(MainTex, eyesTexture);
-            snapshot.Renderer.SetPropertyBlock(scoutmasterEyeExpressionBlock, snapshot.MaterialIndex);
+            snapshot.Renderer.GetPropertyBlock(faceEyeExpressionBlock, snapshot.MaterialIndex);
+            faceEyeExpressionBlock.SetTexture(MainTex, eyesTexture);
+            snapshot.Renderer.SetPropertyBlock(faceEyeExpressionBlock, snapshot.MaterialIndex);
             appliedCount++;
         }
         // Success requires both slots to be written. A destroyed renderer makes the call fail and
@@ -886,7 +886,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         if (appliedCount != 2)
             return false;
         appliedFaceEyesTexture = eyesTexture;
-        nextScoutmasterEyesRetryTime = 0f;
+        nextFaceEyesRetryTime = 0f;
         return true;
     }
 
@@ -895,16 +895,16 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
     /// 0.12 s, so a block replaced elsewhere is corrected within that interval without writing
     /// every frame.
     /// </summary>
-    private void ReapplyScoutmasterEyes()
+    private void ReapplyFaceEyes()
     {
         Texture2D eyesTexture = GetEffectiveFaceEyesTexture();
         if (eyesTexture == null)
         {
-            if (scoutmasterEyesActive)
+            if (faceEyesActive)
                 ApplyEffectiveFaceEyes();
             return;
         }
-        if (!scoutmasterEyesActive || appliedFaceEyesTexture != eyesTexture)
+        if (!faceEyesActive || appliedFaceEyesTexture != eyesTexture)
         {
             ApplyFaceEyesTexture(eyesTexture);
             return;
@@ -919,15 +919,15 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
 
     private void RestoreFaceEyeSnapshots()
     {
-        foreach (EyePropertyBlockSnapshot snapshot in scoutmasterEyeSnapshots)
+        foreach (EyePropertyBlockSnapshot snapshot in faceEyeSnapshots)
         {
             if (snapshot.Renderer != null)
                 snapshot.Renderer.SetPropertyBlock(snapshot.OriginalBlock, snapshot.MaterialIndex);
         }
-        scoutmasterEyeSnapshots.Clear();
-        scoutmasterEyesActive = false;
+        faceEyeSnapshots.Clear();
+        faceEyesActive = false;
         appliedFaceEyesTexture = null;
-        nextScoutmasterEyesRetryTime = 0f;
+        nextFaceEyesRetryTime = 0f;
         nextFaceEyeReapplyTime = 0f;
     }
 
@@ -1083,10 +1083,10 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         CharacterData data = ownerCharacter.data;
         Vector3 currentVelocity = data.avarageVelocity;
         bool grounded = data.isGrounded;
-        // landedThisFrame is true when the previous sample was grounded and this one is not. The
-        // velocity change is zero on the first sample, so the first frame cannot pass the launch
-        // test.
-        bool landedThisFrame = hasPreviousHazardMotion && previousHazardGrounded && !grounded;
+        // leftGroundThisFrame is true when the previous sample was grounded and this one is not.
+        // The velocity change is zero on the first sample, so the first frame cannot pass the
+        // launch test.
+        bool leftGroundThisFrame = hasPreviousHazardMotion && previousHazardGrounded && !grounded;
         Vector3 velocityChange = hasPreviousHazardMotion
             ? currentVelocity - previousHazardVelocity
             : Vector3.zero;
@@ -1112,14 +1112,14 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
             }
 
             // A launch needs all of the following: speed of at least 2.0, a velocity jump of at
-            // least 1.15, either landedThisFrame or a jump of at least 1.65, and a change not
+            // least 1.15, either leftGroundThisFrame or a jump of at least 1.65, and a change not
             // pointing back toward the blast. Example: speed 3.0 with a jump of 1.7 qualifies; a
-            // jump of 1.3 qualifies only with landedThisFrame. An alignment left at 0 because a
+            // jump of 1.3 qualifies only with leftGroundThisFrame. An alignment left at 0 because a
             // vector was too short passes.
             bool blastLaunch =
                 currentVelocity.magnitude >= 2.0f &&
                 velocityChangeMagnitude >= 1.15f &&
-                (landedThisFrame || velocityChangeMagnitude >= 1.65f) &&
+                (leftGroundThisFrame || velocityChangeMagnitude >= 1.65f) &&
                 awayAlignment > -0.1f;
 
             if (blastLaunch)
@@ -1417,7 +1417,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         campfireFaceEyesTexture = MouthAnimationAssets.CampfireOnEyes[eyesIndex];
         activeCampfireMouthTexture = MouthAnimationAssets.CampfireGreatMouth[greatMouthIndex];
         // 10 s celebration; the eyes from the hold are kept.
-        campfireFaceEndTime = Time.unscaledTime + 10f;
+        campfireFaceEndTime = Time.unscaledTime + CampfireGreatExpressionDuration;
         ApplyEffectiveFaceEyes();
         ScoutMouthAnimationPlugin.Log?.LogInfo("[CampfireExpression] Igniter celebration: retained CampfireOnEyes_" + eyesIndex + ", selected CampfireGreatMouth_" + greatMouthIndex + " for 10s.");
     }
@@ -1437,7 +1437,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         // Null eyes let the eye priority fall through to lower sources.
         campfireFaceEyesTexture = null;
         activeCampfireMouthTexture = MouthAnimationAssets.CampfireGreatMouth[greatMouthIndex];
-        campfireFaceEndTime = Time.unscaledTime + 10f;
+        campfireFaceEndTime = Time.unscaledTime + CampfireGreatExpressionDuration;
         ApplyEffectiveFaceEyes();
         ScoutMouthAnimationPlugin.Log?.LogInfo("[CampfireExpression] Nearby scout received mouth-only CampfireGreatMouth_" + greatMouthIndex + " for 10s.");
     }
@@ -1475,13 +1475,13 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         // A blowpipe shot shows AimingMouth4 for 0.25 s.
         if (aimingWeaponFaceState == AimingWeaponFaceState.FiredMouth1)
         {
-            aimingShotMouthPhaseEndTime = now + KickImpactEyesMinimumDuration;
+            aimingShotMouthPhaseEndTime = now + 0.35f;
             aimingShotMouthEndTime = now + 3f;
         }
         else if (aimingWeaponFaceState == AimingWeaponFaceState.BlowpipeFired)
         {
             aimingShotMouthPhaseEndTime = 0f;
-            aimingShotMouthEndTime = now + HitExpressionRetriggerCooldown;
+            aimingShotMouthEndTime = now + 0.25f;
         }
         else
         {
@@ -1515,13 +1515,13 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         // Leaving a vine or rope opens a 1.35 s window in which a downward fall counts as a fall
         // from it.
         if (wasVineRopeClimbing && !isVineRopeClimbing)
-            vineRopeDetachPendingUntil = now + 1.35f;
+            vineRopeDetachPendingUntil = now + VineRopeFallDetectionWindow;
 
         // No active climb and the player is no longer grounded after a vine/rope/chain.
         // Checking sinceGrounded and downward velocity separates a real fall from
         // a normal jump after a completed vine/rope climb.
-        bool noActiveClimbOrnancedAfterLeavingClimb = !isVineRopeClimbing && !data.isGrounded;
-        if (noActiveClimbOrnancedAfterLeavingClimb && !data.isClimbing)
+        bool airborneAfterLeavingClimb = !isVineRopeClimbing && !data.isGrounded;
+        if (airborneAfterLeavingClimb && !data.isClimbing)
         {
             // sinceGrounded above 0.05 together with falling at 0.55 or faster separates a fall
             // from a jump off the end of a climb.
@@ -1603,12 +1603,11 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
             return;
         }
 
-        CharacterData data = ownerCharacter.data;
-        float currentStamina = data.currentStamina;
+        float currentStamina = ownerCharacter.data.currentStamina;
 
         // The first check comes two seconds after stamina drops to 0.45 or below;
         // every later check follows fifteen seconds after the previous one.
-        if (currentStamina > 0.45f)
+        if (currentStamina > ScoutMouthAnimationPlugin.SweatStartStamina)
         {
             ResetExhaustionSighTimer();
             return;
@@ -1618,8 +1617,8 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         if (sweatPhaseStartedAt < 0f)
         {
             sweatPhaseStartedAt = now;
-            nextSighCheckTime = now + 2f;
-            ScoutMouthAnimationPlugin.Log?.LogInfo("Exhaustion sigh: sweat phase started at stamina=" + currentStamina.ToString("0.000") + "; first check in " + 2.0f.ToString("0.0") + " seconds.");
+            nextSighCheckTime = now + SighStableDuration;
+            ScoutMouthAnimationPlugin.Log?.LogInfo("Exhaustion sigh: sweat phase started at stamina=" + currentStamina.ToString("0.000") + "; first check in " + SighStableDuration.ToString("0.0") + " seconds.");
         }
 
         if (now < nextSighCheckTime)
@@ -1956,7 +1955,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
             return;
         // A wind-up arriving within 0.25 s of an impact that is showing KickEyes_1 is ignored, so
         // it cannot put the wind-up eyes back.
-        if (kickExpressionActive && kickImpactPhaseActive && now - lastKickImpactEventAt < HitExpressionRetriggerCooldown)
+        if (kickExpressionActive && kickImpactPhaseActive && now - lastKickImpactEventAt < 0.25f)
             return;
 
         lastKickExpressionEventAt = now;
@@ -2057,7 +2056,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
 
         // Not an override, so it refuses to start while another priority expression, animation,
         // lunge, face state or speech is active.
-        return StartPairedExpressionLocal(MouthAnimationAssets.CrouchMouthTexture, MouthAnimationAssets.CrouchEyesTexture, 1.35f, false, "Pal Jump booster", false);
+        return StartPairedExpressionLocal(MouthAnimationAssets.CrouchMouthTexture, MouthAnimationAssets.CrouchEyesTexture, BoostExpressionDuration, false, "Pal Jump booster", false);
     }
 
     internal void NotifyVineRopeGrab()
@@ -2279,7 +2278,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         }
 
         // Boostee uses only CrouchMouth_1. Eye textures, eye renderers and animation state are untouched.
-        return StartMouthOnlyExpressionLocal(MouthAnimationAssets.CrouchBoosteeMouthTexture, 1.35f, "Pal Jump boostee (CrouchMouth_1 only)");
+        return StartMouthOnlyExpressionLocal(MouthAnimationAssets.CrouchBoosteeMouthTexture, BoostExpressionDuration, "Pal Jump boostee (CrouchMouth_1 only)");
     }
 
     private void CaptureOriginalBoostMouthState()
@@ -2372,10 +2371,10 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
             // A fresh start needs 0.1 s since the last start, and for 0.35 s after a start no
             // other can begin. Once RestoreSlipEyes clears the 0.35 s gate, only the 0.1 s gap
             // applies.
-            if (now - lastSlipEyesStartedAt < KickImpactRetriggerCooldown || now < nextSlipEyesAttemptTime)
+            if (now - lastSlipEyesStartedAt < 0.1f || now < nextSlipEyesAttemptTime)
                 return;
 
-            nextSlipEyesAttemptTime = now + KickImpactEyesMinimumDuration;
+            nextSlipEyesAttemptTime = now + 0.35f;
             slipEyesActive = true;
             slipEyesEndTime = now + SlipEyesDuration;
             lastSlipEyesStartedAt = now;
@@ -2511,10 +2510,10 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
                 continue;
             // Cleared before reading so nothing from a previous use of the shared block carries
             // over.
-            scoutmasterEyeExpressionBlock.Clear();
-            snapshot.Renderer.GetPropertyBlock(scoutmasterEyeExpressionBlock, snapshot.MaterialIndex);
-            scoutmasterEyeExpressionBlock.SetTexture(MainTex, eyesTexture);
-            snapshot.Renderer.SetPropertyBlock(scoutmasterEyeExpressionBlock, snapshot.MaterialIndex);
+            faceEyeExpressionBlock.Clear();
+            snapshot.Renderer.GetPropertyBlock(faceEyeExpressionBlock, snapshot.MaterialIndex);
+            faceEyeExpressionBlock.SetTexture(MainTex, eyesTexture);
+            snapshot.Renderer.SetPropertyBlock(faceEyeExpressionBlock, snapshot.MaterialIndex);
             appliedMaterialSlots++;
         }
 
@@ -2711,7 +2710,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         bool airborneAfterLoseGrip =
             !anyClimbing &&
             !data.isGrounded &&
-            data.sinceGrounded >= VineRopeFallDetectionWindow &&
+            data.sinceGrounded >= 1.35f &&
             data.avarageVelocity.y <= -1.25f;
         if (airborneAfterLoseGrip)
             return FaceState.LongFall;
@@ -2749,8 +2748,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         if (totalStamina <= ScoutMouthAnimationPlugin.ClimbSlideThreshold)
             return FaceState.ClimbLowStamina;
 
-        FaceState fallback = FaceState.None;
-        return fallback;
+        return FaceState.None;
     }
 
     private void SetLocalFaceState(FaceState newState)
@@ -2787,7 +2785,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
     public void RPC_SyncFaceState(int stateValue)
     {
         // Accepts only 0..6, the defined FaceState values.
-        if (IsLocalOwner || stateValue < 0 || stateValue > 6)
+        if (IsLocalOwner || stateValue < 0 || stateValue > (int)FaceState.LongFall)
             return;
 
         SetRemoteFaceState((FaceState)stateValue);
@@ -3063,8 +3061,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         if (animationState != AnimationState.Sighing) yield break;
         // Return to the first frame before finishing.
         currentFrame = frames[0];
-        // Reuses the 0.22 s constant as the closing frame time.
-        yield return new WaitForSecondsRealtime(ZombieBiteEyesPhaseDuration);
+        yield return new WaitForSecondsRealtime(0.22f);
         if (animationState == AnimationState.Sighing)
             FinishAnimation();
     }
@@ -3254,7 +3251,7 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
         if (kickExpressionActive && boostExpressionActive && activeBoostEyesTexture != null)
             SetActiveExpressionEyes(activeBoostEyesTexture);
 
-        ReapplyScoutmasterEyes();
+        ReapplyFaceEyes();
 
         // While a damage expression is inside its time, its eyes and mouth are rewritten every
         // frame and the method returns, so no lower source can take the mouth. ApplyTexture still
@@ -3589,11 +3586,11 @@ public class ScoutMouthAnimationDriver : MonoBehaviour
     private float lastKickImpactEventAt = -10f;
     private readonly List<EyePropertyBlockSnapshot> nativeEyeSnapshots = new List<EyePropertyBlockSnapshot>();
     private readonly List<EyePropertyBlockSnapshot> boostEyeSnapshots = new List<EyePropertyBlockSnapshot>();
-    private readonly List<EyePropertyBlockSnapshot> scoutmasterEyeSnapshots = new List<EyePropertyBlockSnapshot>();
+    private readonly List<EyePropertyBlockSnapshot> faceEyeSnapshots = new List<EyePropertyBlockSnapshot>();
     /// <summary>
     /// One block is reused for these eye writes to avoid allocating each frame.
     /// </summary>
-    private readonly MaterialPropertyBlock scoutmasterEyeExpressionBlock = new MaterialPropertyBlock();
+    private readonly MaterialPropertyBlock faceEyeExpressionBlock = new MaterialPropertyBlock();
     private float explosiveBombGroundedSince = -1f;
     private int trackedScoutmasterViewId = -1;
     private int scoutmasterWarningScoutmasterId = -1;

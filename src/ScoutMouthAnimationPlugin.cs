@@ -74,9 +74,7 @@ public class ScoutMouthAnimationPlugin : BaseUnityPlugin
         ClimbSlideThreshold = Mathf.Clamp(Config.Bind("Climbing", "LowStaminaThreshold", 0.05f, "Stamina threshold for the first climbing expression.").Value, 0.001f, 0.5f);
         VineRopeLowStaminaThreshold = Mathf.Clamp(Config.Bind("Climbing", "VineRopeLowStaminaThreshold", 0.10f, "Stamina threshold for the looping mouth animation while climbing vines, ropes or chains.").Value, 0.01f, 0.5f);
         ClimbSlideFrameInterval = Mathf.Clamp(Config.Bind("Climbing", "AnimationFrameInterval", 0.25f, "Time between exhausted climbing mouth animation frames.").Value, 0.05f, 1f);
-        // The default here is SweatStartStamina, 0.45, used as seconds, so changing that constant
-        // also changes this default.
-        ClimbingLungeDuration = Mathf.Clamp(Config.Bind("Climbing", "LungeMouthDuration", SweatStartStamina, "How long the climbing lunge mouth expression remains visible.").Value, 0.05f, 2f);
+        ClimbingLungeDuration = Mathf.Clamp(Config.Bind("Climbing", "LungeMouthDuration", 0.45f, "How long the climbing lunge mouth expression remains visible.").Value, 0.05f, 2f);
 
         // If Info.Location has no directory part, the bundle is looked for in the BepInEx plugin
         // folder.

@@ -294,10 +294,10 @@ public sealed class ScoutSweatOverlayController : MonoBehaviour
         // stamina reaches 0.47. At 0.46 it keeps whatever state it already has, so stamina
         // hovering near one threshold does not flicker the overlay or flood the room with RPCs.
         bool requestedActive = !hasSweatState
-            ? rawStamina <= 0.45f
+            ? rawStamina <= ScoutMouthAnimationPlugin.SweatStartStamina
             : sweatActive
-                ? rawStamina < 0.47f
-                : rawStamina <= 0.45f;
+                ? rawStamina < ScoutMouthAnimationPlugin.SweatStartStamina + SweatReleaseHysteresis
+                : rawStamina <= ScoutMouthAnimationPlugin.SweatStartStamina;
 
         // The first evaluation always counts as a change, so the initial state is logged and
         // offered for sending.
