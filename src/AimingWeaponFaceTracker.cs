@@ -156,8 +156,7 @@ internal static class AimingWeaponFaceTracker
 
     internal static void Start(Item item)
     {
-        Character activeLocal = Character.localCharacter;
-        Start(item, activeLocal);
+        Start(item, Character.localCharacter);
     }
 
     /// <summary>
@@ -212,7 +211,7 @@ internal static class AimingWeaponFaceTracker
             };
 
             // 4 is BlowpipeHolding and 1 is HoldingAim.
-            MouthAnimationManager.SetAimingWeaponFaceState(character, isBlowpipe ? 4 : 1);
+            MouthAnimationManager.SetAimingWeaponFaceState(character, isBlowpipe ? (int)FaceState.BlowpipeHolding : (int)FaceState.HoldingAim);
             ScoutMouthAnimationPlugin.Log?.LogInfo(
                 "[AimingExpression] Aim started for item '" + item.name + "'. Blowpipe=" + isBlowpipe + ".");
         }

@@ -477,11 +477,7 @@ internal static class ItemStartBugleSecondaryMouthPatch
     /// </summary>
     private static bool Prepare()
     {
-        MethodInfo method =
-            AccessTools.Method(typeof(Item), "StartUseSecondary",
-                Type.EmptyTypes);
-
-        return method != null;
+        return AccessTools.Method(typeof(Item), "StartUseSecondary", Type.EmptyTypes) != null;
     }
 
     private static void Postfix(Item __instance)
@@ -495,11 +491,7 @@ internal static class ItemCancelBugleSecondaryMouthPatch
 {
     private static bool Prepare()
     {
-        MethodInfo method =
-            AccessTools.Method(typeof(Item), "CancelUseSecondary",
-                Type.EmptyTypes);
-
-        return method != null;
+        return AccessTools.Method(typeof(Item), "CancelUseSecondary", Type.EmptyTypes) != null;
     }
 
     private static void Postfix(Item __instance)

@@ -239,10 +239,9 @@ internal static class CameraCompatibility
                 return true;
             }
 
-            float swingValueFloat = Convert.ToSingle(swingValue);
             // 0.5 and above counts as first person. For example, 0.49 gives false and 0.5 gives
             // true.
-            isFirstPerson = swingValueFloat >= 0.5f;
+            isFirstPerson = Convert.ToSingle(swingValue) >= 0.5f;
             return true;
         }
         catch (Exception exception)
@@ -294,8 +293,8 @@ internal static class CameraCompatibility
                 break;
             }
 
-            if (assembly.GetName().Name == null
-                || assembly.GetName().Name.IndexOf("Snorri", StringComparison.OrdinalIgnoreCase) < 0)
+            if (name == null
+                || name.IndexOf("Snorri", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 continue;
             }

@@ -68,10 +68,10 @@ internal static class CharacterGrabbingReachExpressionPatch
             {
                 if (target == null || target == helper || target.data == null) continue;
 
-                float d = Vector3.Distance(helper.Center, target.Center);
+                float distance = Vector3.Distance(helper.Center, target.Center);
                 // Targets must be within 4 units and within 60 degrees of the helper's look
                 // direction, then pass the game's own help check.
-                if (d > 4f) continue;
+                if (distance > 4f) continue;
 
                 float angle = Vector3.Angle(helper.data.lookDirection, target.Center - helper.Center);
                 if (angle > 60f) continue;

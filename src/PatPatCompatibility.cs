@@ -136,8 +136,7 @@ internal sealed class PatPatCompatibilityBridge : MonoBehaviour
         patPatVisualRoot = GetVisualRoot(patPatModel);
         if (patPatVisualRoot == null) return;
 
-        object meshBindsRaw = ReadMember(patPatModel, "MeshBinds");
-        IEnumerable meshBinds = meshBindsRaw as IEnumerable;
+        IEnumerable meshBinds = ReadMember(patPatModel, "MeshBinds") as IEnumerable;
         if (meshBinds == null) return;
 
         if (sweatController == null) sweatController = GetComponent<ScoutSweatOverlayController>();
@@ -365,8 +364,8 @@ internal sealed class PatPatCompatibilityBridge : MonoBehaviour
         if (patPatModel == null) return false;
 
         // Prefers the root cached by the last build, unless PatPat has destroyed it since.
-        Transform model = patPatVisualRoot != null ? patPatVisualRoot : GetVisualRoot(patPatModel);
-        if (model == null) return false;
+        Transform visualRoot = patPatVisualRoot != null ? patPatVisualRoot : GetVisualRoot(patPatModel);
+        if (visualRoot == null) return false;
 
         IDictionary originalToDuplication = ReadMember(patPatModel, "OriginalToDuplication") as IDictionary;
         if (originalToDuplication == null) return false;
@@ -377,7 +376,7 @@ internal sealed class PatPatCompatibilityBridge : MonoBehaviour
         Transform duplicatedHead = originalToDuplication[originalHead] as Transform;
         // IsChildOf is also true for the root itself. This keeps a head belonging to a different
         // model's hierarchy from being written into this model.
-        if (duplicatedHead == null || !duplicatedHead.IsChildOf(model)) return false;
+        if (duplicatedHead == null || !duplicatedHead.IsChildOf(visualRoot)) return false;
 
         Transform current = ReadMember(patPatModel, "HeadVisualGroupDuplicationRoot") as Transform;
         // Called every half second, so when the value is already correct this returns early
@@ -550,11 +549,11 @@ internal sealed class PatPatCompatibilityBridge : MonoBehaviour
         original.GetPropertyBlock(propertyBlock);
         duplicate.SetPropertyBlock(propertyBlock);
 
-        for (int material = 0; material < materialCount; material++)
+        for (int materialIndex = 0; materialIndex < materialCount; materialIndex++)
         {
             propertyBlock.Clear();
-            original.GetPropertyBlock(propertyBlock, material);
-            duplicate.SetPropertyBlock(propertyBlock, material);
+            original.GetPropertyBlock(propertyBlock, materialIndex);
+            duplicate.SetPropertyBlock(propertyBlock, materialIndex);
         }
     }
 
@@ -685,9 +684,9 @@ internal static class PatPatCompatibilityBootstrap
 
             // The default search excludes inactive objects, so inactive models are not attached
             // here.
-            MonoBehaviour[] models = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None);
+            MonoBehaviour[] behaviours = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None);
             int attached = 0;
-            foreach (MonoBehaviour behaviour in models)
+            foreach (MonoBehaviour behaviour in behaviours)
             {
                 if (behaviour == null || !modelType.IsInstanceOfType(behaviour)) continue;
                 PatPatCompatibilityBridge bridge = behaviour.gameObject.GetComponent<PatPatCompatibilityBridge>();

@@ -65,22 +65,22 @@ public sealed class ScoutPhotonRelay : MonoBehaviour
         // reference is still non-null.
         if (view == null || !view || view.gameObject == null) return null;
         ScoutPhotonRelay relay = view.GetComponent<ScoutPhotonRelay>();
-        bool addedComponent = false;
+        bool cacheNeedsRefresh = false;
         if (relay == null)
         {
             relay = view.gameObject.AddComponent<ScoutPhotonRelay>();
-            addedComponent = true;
+            cacheNeedsRefresh = true;
         }
         // Rebinding to a different view counts as a change too, so the RPC cache on that view is
         // refreshed as well.
         if (relay.cachedView != view)
         {
             relay.cachedView = view;
-            addedComponent = true;
+            cacheNeedsRefresh = true;
         }
         // PUN caches the MonoBehaviours that carry RPC methods. A relay added after that cache was
         // built would not receive RPCs until the cache is refreshed.
-        if (addedComponent) RefreshRpcBehaviourCache(view);
+        if (cacheNeedsRefresh) RefreshRpcBehaviourCache(view);
         return relay;
     }
 
@@ -364,9 +364,9 @@ internal static class CharacterSlipStateDetector
             {
                 object value = instanceIsSliding.Invoke(character, null);
                 // A non-bool result falls through and is reported as unknown.
-                if (value is bool typed)
+                if (value is bool sliding)
                 {
-                    isSliding = typed;
+                    isSliding = sliding;
                     return true;
                 }
             }
@@ -374,9 +374,9 @@ internal static class CharacterSlipStateDetector
             {
                 OneCharacterArgument[0] = character;
                 object value = extensionIsSliding.Invoke(null, OneCharacterArgument);
-                if (value is bool typed)
+                if (value is bool sliding)
                 {
-                    isSliding = typed;
+                    isSliding = sliding;
                     return true;
                 }
             }

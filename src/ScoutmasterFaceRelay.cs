@@ -269,10 +269,8 @@ internal static class BonkableHitExpressionPatch
                 return;
             }
 
-            string itemName = item.name;
-
             ScoutMouthAnimationPlugin.Log?.LogInfo(
-                "[HitExpression] Valid dropped-item bonk. Item='" + itemName + "', victim='" + victim.name + "', speed=" + impactSpeed.ToString("0.00") + ", minimum=" + __instance.minBonkVelocity.ToString("0.00") + ".");
+                "[HitExpression] Valid dropped-item bonk. Item='" + item.name + "', victim='" + victim.name + "', speed=" + impactSpeed.ToString("0.00") + ", minimum=" + __instance.minBonkVelocity.ToString("0.00") + ".");
             MouthAnimationManager.NotifyBonkHit(victim);
         }
         catch (Exception e)

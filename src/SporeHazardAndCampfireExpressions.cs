@@ -10,7 +10,7 @@ internal static class SporeHazardScanner
 {
     private const float ScanRadius = 5.25f;
     private const float VisibilityAngle = 82f;
-    private const float ExplosiveContactRadius = 3f;
+    private const float GasContactRadius = 3f;
 
     private static readonly List<Transform> KnownMushroomRoots = new List<Transform>();
     private static readonly Dictionary<int, HazardSignatureCacheEntry> HazardSignatureCache = new Dictionary<int, HazardSignatureCacheEntry>();
@@ -87,13 +87,13 @@ internal static class SporeHazardScanner
 
             // A broad first gate: a collider with none of these markers in its hierarchy signature
             // is ignored entirely.
-            bool isActualExplosion = rootMarkerExplosive || signature.Contains("bomb") ||
+            bool isHazardCandidate = rootMarkerExplosive || signature.Contains("bomb") ||
                                      signature.Contains("shroom") || signature.Contains("mushroom") ||
                                      signature.Contains("explosive") || signature.Contains("explo") ||
                                      signature.Contains("knockback") || isPlacedFungusCloud ||
                                      (signature.Contains("cloud") && isGas) ||
                                      (isNativeGas && signature.Contains("eventonitemcollision"));
-            if (!isActualExplosion) continue;
+            if (!isHazardCandidate) continue;
 
             // Bomb-shrooms contain a generic spore cloud in the same hierarchy.
             // Treat any mushroom/shroom/bomb/explosive/explo marker as an
@@ -112,7 +112,6 @@ internal static class SporeHazardScanner
 
             Vector3 closest = collider.ClosestPoint(character.Center);
             float distance = Vector3.Distance(character.Center, closest);
-            bool touching = distance <= ExplosiveContactRadius;
             bool visible = IsVisibleToPlayer(character, collider.bounds.center, collider.transform);
 
             if (isExplosive)
@@ -130,7 +129,7 @@ internal static class SporeHazardScanner
                     if (visible) gasVisible = true;
                     // Native gas counts as contact within 3 m of the collider's closest point,
                     // whether or not it is visible.
-                    if (distance <= ExplosiveContactRadius) gasContact = true;
+                    if (distance <= GasContactRadius) gasContact = true;
                 }
                 else if (distance <= ScanRadius)
                 {
@@ -209,7 +208,7 @@ internal static class SporeHazardScanner
             else if (isGas)
             {
                 if (visible) gasVisible = true;
-                if (distance <= ExplosiveContactRadius) gasContact = true;
+                if (distance <= GasContactRadius) gasContact = true;
             }
             else if (isPlacedFungusCloud)
             {
@@ -281,9 +280,9 @@ internal static class SporeHazardScanner
             if (candidate == null) continue;
             // The fallback selects candidates by the object's own name only, but stores the full
             // hierarchy signature for the checks in Scan.
-            string signature = EatingFoodDetector.NormalizeNameForMatching(candidate.name);
-            if (signature.Contains("junglesporemushroom") ||
-                signature.Contains("sporemushroom"))
+            string normalizedName = EatingFoodDetector.NormalizeNameForMatching(candidate.name);
+            if (normalizedName.Contains("junglesporemushroom") ||
+                normalizedName.Contains("sporemushroom"))
             {
                 KnownMushroomRoots.Add(candidate);
                 int rootId = candidate.GetInstanceID();
@@ -510,20 +509,20 @@ internal static class CampfireExpressionTracker
             if (interactor == null || !interactor.IsLocal) return;
             // Picks a mouth index in 0..3, because the integer Random.Range excludes the upper
             // bound.
-            int great = UnityEngine.Random.Range(0, MouthAnimationAssets.CampfireGreatMouth.Length);
+            int greatMouthIndex = UnityEngine.Random.Range(0, MouthAnimationAssets.CampfireGreatMouth.Length);
             Vector3 center = fire.transform.position;
             int eventId = GetStableEventId(fire);
             // The eyes chosen when the hold started are kept. Only the mouth switches to a
             // CampfireGreatMouth frame.
-            MouthAnimationManager.ApplyCampfireIgnition(interactor, pending.EyesIndex, great, center, eventId);
+            MouthAnimationManager.ApplyCampfireIgnition(interactor, pending.EyesIndex, greatMouthIndex, center, eventId);
             var view = ScoutPhotonRelay.ResolveViewForCharacter(interactor);
             if (PhotonNetwork.InRoom && view != null)
             {
-                ScoutPhotonRelay.SendCampfireIgnition(view, pending.EyesIndex, great, center, eventId);
+                ScoutPhotonRelay.SendCampfireIgnition(view, pending.EyesIndex, greatMouthIndex, center, eventId);
             }
             ScoutMouthAnimationPlugin.Log?.LogInfo(
                 "[CampfireExpression] Campfire Light_Rpc confirmed. Igniter='" + interactor.name +
-                "', retained eyes=" + pending.EyesIndex + ", great mouth=" + great +
+                "', retained eyes=" + pending.EyesIndex + ", great mouth=" + greatMouthIndex +
                 ", bystander range=11m / chance=85%.");
         }
         catch (Exception ex)
