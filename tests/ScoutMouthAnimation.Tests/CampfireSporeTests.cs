@@ -4,9 +4,8 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
-/// Guards the campfire faces (J22), the spore mushroom and spore cloud faces (J23) and the rules
-/// of issue 9 they rest on: the bystander roll and radius, the hazard names and the explosion
-/// record's window.
+/// Guards the campfire faces, the spore mushroom and spore cloud faces and the rules they rest
+/// on: the bystander roll and radius, the hazard names and the explosion record's window.
 /// </summary>
 public class CampfireSporeTests
 {

@@ -5,8 +5,8 @@ using System.Text;
 using Xunit;
 
 /// <summary>
-/// Guards the Scoutmaster's faces (J10), its target warning on the HUD (J11) and the reveal and
-/// language rules of issue 6, through the host with a Scoutmaster placed as the game does.
+/// Guards the Scoutmaster's faces, its target warning on the HUD and the reveal and language
+/// rules, through the host with a Scoutmaster placed as the game does.
 /// </summary>
 public class ScoutmasterTests
 {
